@@ -21,8 +21,6 @@ using Newtonsoft.Json;
 
 using PublishLogger;
 
-using Constance = Client.Infrastructure.Constance;
-
 namespace Client.BehaviorReporter
 {
 	/// <summary>
@@ -190,7 +188,16 @@ namespace Client.BehaviorReporter
 		public bool IsApplicationActive()
 		{
 			var windows = Application.Current.Windows.Cast<Window>();
-			return windows.Any(window => window.IsActive);
+			// A loop, not a lambda: the compiler keeps the class's lambdas as fields of one nested class, and
+			// a Window-typed one there stops every lambda here from loading where WPF is absent (Mono).
+			foreach (var window in windows)
+			{
+				if (window.IsActive)
+				{
+					return true;
+				}
+			}
+			return false;
 		}
 
 		/// <summary>

@@ -3,7 +3,6 @@ using Client.BehaviorReporter.Service;
 using Client.Infrastructure.ServiceInterface;
 using Microsoft.Practices.Prism.Events;
 using Microsoft.Practices.Prism.Modularity;
-using Microsoft.Practices.Prism.Regions;
 using Microsoft.Practices.Unity;
 
 namespace Client.BehaviorReporter
