@@ -163,6 +163,7 @@ namespace Client.BehaviorReporter
 			_loginBusinessService.NewUserLogIn += LogInBusinessServiceNewUserLogIn;
 
 			CoursewareRules = new List<Func<bool>>();
+			CoursewareRules.Add(watcher.CheatingCheck);
 
 			// Any copy of the client reports under its own process name as SysAppId; the name has
 			// no path part, so GetFileName returns it unchanged.
@@ -313,7 +314,7 @@ namespace Client.BehaviorReporter
 			await LeftCourseware();
 		}
 
-		private async Task LeftCourseware()
+		public async Task LeftCourseware()
 		{
 			// Leaving when nothing is current sends nothing, so repeated leave events are
 			// harmless.

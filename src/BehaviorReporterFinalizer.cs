@@ -19,7 +19,7 @@ namespace Client.BehaviorReporter
 
         public Task TaskToFinalize()
         {
-            return null;
+            return _behaviorReporter.LeftCourseware();
         }
     }
 }

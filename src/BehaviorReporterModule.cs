@@ -27,6 +27,8 @@ namespace Client.BehaviorReporter
             // Each service is a container-wide singleton, so every consumer shares one instance.
             _container.RegisterType<Interface.ICheatingWatcher, Service.CheatingWatcher>(new ContainerControlledLifetimeManager());
             _container.RegisterType<Interface.IBehaviorWebApiService, Service.BehaviorWebApiService>(new ContainerControlledLifetimeManager());
+            // Named, so that the shell's ResolveAll<IFinalizer> finds it at exit.
+            _container.RegisterType<IFinalizer, BehaviorReporterFinalizer>("BehaviorReporter");
 
             // subscribe events.
             IBehaviorReporter reporter = _container.Resolve<IBehaviorReporter>();

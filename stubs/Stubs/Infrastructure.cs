@@ -16,6 +16,8 @@ namespace Client.Infrastructure.ServiceInterface
     public interface IBehaviorReporter
     {
         void SubscribeEvents();
+
+        Task LeftCourseware();
     }
 
     /// <summary>
