@@ -327,8 +327,8 @@ namespace Client.BehaviorReporter
 				var fillWithDuration = FilllWithDuration(action, CoursewareDuration);
 				CurrentCourseware = null;
 				CoursewareDuration = 0;
-				await Submit(fillWithDuration);
 				_timer.Stop();
+				await Submit(fillWithDuration);
 			}
 		}
 

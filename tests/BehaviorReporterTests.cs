@@ -27,7 +27,9 @@ namespace Client.BehaviorReporter.Tests
     {
         private readonly BlockingCollection<JObject> _received = new BlockingCollection<JObject>();
         private readonly string _url;
+        private readonly HttpListener _listener = new HttpListener();
         private readonly Shell _shell;
+        private bool _stopsAnsweredLate;
 
         public BehaviorReporterTests()
         {
@@ -35,12 +37,21 @@ namespace Client.BehaviorReporter.Tests
             probe.Start();
             _url = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
             probe.Stop();
-            var listener = new HttpListener();
-            listener.Prefixes.Add(_url);
-            listener.Start();
-            new Thread(() => Collector.Program.Serve(listener, body => _received.Add(JObject.Parse(body)))) { IsBackground = true }.Start();
+            _listener.Prefixes.Add(_url);
+            _listener.Start();
+            new Thread(() => Collector.Program.Serve(_listener, Record)) { IsBackground = true }.Start();
             _shell = new Shell(_url);
             _shell.Execute("login alice sjtu 学生");
+        }
+
+        private void Record(string body)
+        {
+            var action = JObject.Parse(body);
+            if (_stopsAnsweredLate && (int)action["EventType"] == (int)EventEnum.stop)
+            {
+                Thread.Sleep(1500);
+            }
+            _received.Add(action);
         }
 
         private BehaviorReporter Reporter => (BehaviorReporter)_shell.Container.Resolve<IBehaviorReporter>();
@@ -135,6 +146,16 @@ namespace Client.BehaviorReporter.Tests
             Assert.InRange((int)stop["EventParameter"]["Total"], 1, 3);
 
             AssertNothingSentBy("leave");
+
+            // w2's stop is answered, on one of two threads, after w3's start: the late answer must not halt w3's count.
+            _stopsAnsweredLate = true;
+            new Thread(() => Collector.Program.Serve(_listener, Record)) { IsBackground = true }.Start();
+            Send("courseware w2");
+            _shell.Execute("leave");
+            Send("courseware w3");
+            Thread.Sleep(4000);
+            Assert.Equal("w2", (string)_received.Take()["EventContext"]["CoursewareId"]);
+            Assert.InRange((int)Send("leave")["EventParameter"]["Total"], 3, 5);
         }
 
         [Fact]
