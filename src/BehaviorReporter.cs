@@ -135,7 +135,7 @@ namespace Client.BehaviorReporter
 		/// <summary>
 		/// Only stop actions carry a duration; the assert enforces this in debug builds only.
 		/// </summary>
-		private MoocAction FilllWithDuration(MoocAction action, int duration)
+		private MoocAction FillWithDuration(MoocAction action, int duration)
 		{
 			Debug.Assert(action.EventType == EventEnum.stop);
 			var parameter = new Duration { Total = duration };
@@ -324,7 +324,7 @@ namespace Client.BehaviorReporter
 
 				// The duration is captured before the reset below; with 90 counted ticks the stop
 				// action carries Total = 90.
-				var fillWithDuration = FilllWithDuration(action, CoursewareDuration);
+				var fillWithDuration = FillWithDuration(action, CoursewareDuration);
 				CurrentCourseware = null;
 				CoursewareDuration = 0;
 				_timer.Stop();

@@ -8,6 +8,6 @@ namespace Client.BehaviorReporter.Interface
         /// <summary>
         /// Completes once the server has accepted the action.
         /// </summary>
-        Task Submit(MoocAction submit);
+        Task Submit(MoocAction action);
     }    
 }

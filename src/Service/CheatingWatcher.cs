@@ -16,7 +16,7 @@ namespace Client.BehaviorReporter.Service
         {
             var processNames = Process.GetProcesses().ToList();
             // Contains is ordinal and case-sensitive, so matching needs the exact casing.
-            var anyCheating = this.ForbList.Aggregate(false, (current, forbiden) => current || processNames.Exists(p => p.ProcessName.Contains(forbiden)));
+            var anyCheating = this.ForbList.Aggregate(false, (current, forbidden) => current || processNames.Exists(p => p.ProcessName.Contains(forbidden)));
             if (anyCheating)
             {
                 return false;
