@@ -169,9 +169,7 @@ namespace Client.BehaviorReporter
 			// no path part, so GetFileName returns it unchanged.
 			var processName = Process.GetCurrentProcess().ProcessName;
 
-			var fileNameWithoutExtension = Path.GetFileName(processName);
-
-			ApplicationId = fileNameWithoutExtension;
+			ApplicationId = Path.GetFileName(processName);
 		}
 
 		/// <summary>
@@ -363,7 +361,7 @@ namespace Client.BehaviorReporter
 			catch (Exception e)
 			{
 				_exceptionCollectingService.Collect(e);
-				LogCls.WriteLog(LogCls.LogPath, "<BehaviorReporter.Submit>__________" + e.Message.ToString());
+				LogCls.WriteLog(LogCls.LogPath, "<BehaviorReporter.Submit>__________" + e.Message);
 			}
 		}
 

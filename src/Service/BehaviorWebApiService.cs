@@ -31,7 +31,7 @@ namespace Client.BehaviorReporter.Service
             using (HttpClient httpClient = _clientTokenService.GetHttpClient())
             {
                 Uri uri = new Uri(_hostConfigurationService.UserBehaviorCollectorWebApiBase);
-                string url = string.Format("ubrApi/Behavior/Record");
+                string url = "ubrApi/Behavior/Record";
                 string json = JsonConvert.SerializeObject(action);
                 HttpResponseMessage response = await httpClient.PostAsync(new Uri(uri, url), new StringContent(json, Encoding.UTF8, "application/json"));
                 response.EnsureSuccessStatusCode();
